@@ -44,7 +44,6 @@ namespace SyviZa.Indexer
                     _myContainer.Clear();
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
-                    GC.WaitForFullGCComplete();
                 }
             }
             catch (Exception)
@@ -72,7 +71,6 @@ namespace SyviZa.Indexer
                 _myContainer.Clear();
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
-                GC.WaitForFullGCComplete();
             }
 
             // Appends a separator so that a bare drive letter such as "C:" becomes the drive root
