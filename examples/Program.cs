@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using AbLogger;
+using EmailCleaner;
 using SyviZa;
 using SyviZa.DB;
 using SyviZa.Indexer;
@@ -7,7 +9,8 @@ using SyviZa.Indexer;
 namespace Example
 {
     /// <summary>
-    /// Indexes the folder named on the command line into a RamDb and prints each entry and the total.
+    /// Indexes the folder named on the command line into a RamDb and prints each entry and the total,
+    /// then the count and size of each mail client's sent, junk and trash folders.
     /// </summary>
     internal static class Program
     {
@@ -20,6 +23,15 @@ namespace Example
             foreach (var info in db.FsInfos.Values)
                 Console.WriteLine((info.EntryType == EntryType.DIRECTORY ? "[dir]  " : "[file] ") + info.Path + " " + info.Filename);
             Console.WriteLine("Total: " + db.FsInfos.Count);
+
+            var logger = new ErrorHandler(TextWriter.Null);
+            using (var cleaner = EmailCleanerWrapper.Instance)
+            {
+                foreach (var client in new[] { EmailClients.THUNDERBIRD, EmailClients.OUTLOOK_EXPRESS, EmailClients.OUTLOOK })
+                    foreach (var box in new[] { PostBoxTypes.SENT_BOX, PostBoxTypes.JUNK_BOX, PostBoxTypes.TRASH_BOX })
+                        Console.WriteLine(client + " " + box + ": " + cleaner.GetCleanableEntriesCount(client, box, logger) +
+                                          " mails, " + cleaner.GetCleanableEntriesSize(client, box, logger) + " bytes");
+            }
         }
     }
 }

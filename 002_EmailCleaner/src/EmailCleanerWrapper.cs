@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using NorneZa;
+using AbLogger;
 using OutlookCleaner;
 using System.Windows.Forms;
 using System.Threading;
@@ -98,6 +98,7 @@ namespace EmailCleaner
                         _lastOutlookClenerCall = DateTime.Now;
                         _outlookScannedOrCleaned = true;
                     }
+                    ScheduleCloseOutlook();
                 }
                 if (emailClient == EmailClients.OUTLOOK_EXPRESS)
                 {
@@ -148,7 +149,7 @@ namespace EmailCleaner
                     _lastOutlookClenerCall = DateTime.Now;
                     _outlookScannedOrCleaned = true;
                 }
-
+                ScheduleCloseOutlook();
             }
             else if (emailClient == EmailClients.OUTLOOK_EXPRESS)
             {
@@ -322,6 +323,7 @@ namespace EmailCleaner
                             // long clean, not its start.
                             _lastOutlookClenerCall = DateTime.Now;
                         }
+                        ScheduleCloseOutlook();
                         break;
 
                     case EmailClients.OUTLOOK_EXPRESS:
