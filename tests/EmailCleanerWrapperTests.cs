@@ -131,6 +131,10 @@ namespace Tests
             Assert.Equal(new[] { 1, 0, 0 }, new[] { PostBoxTypes.SENT_BOX, PostBoxTypes.JUNK_BOX, PostBoxTypes.TRASH_BOX }
                 .Select(box => Count(EmailClients.OUTLOOK_EXPRESS, box)));
 
+            Directory.CreateDirectory(Path.Combine(_home.Path, Tb + "Profiles/p.default/Mail/Local Folders/Junk.msf"));
+            Wrapper.CleanEntries(EmailClients.THUNDERBIRD, PostBoxTypes.JUNK_BOX, _logger);
+            Assert.Contains("Error deleting emails: THUNDERBIRD , JUNK_BOX", _log.ToString());
+
             Wrapper.CleanEntries(EmailClients.OUTLOOK, PostBoxTypes.SENT_BOX, _logger);
             Assert.Equal(new[] { 0, 1 }, new[] { PostBoxTypes.SENT_BOX, PostBoxTypes.JUNK_BOX }.Select(box => Count(EmailClients.OUTLOOK, box)));
         }

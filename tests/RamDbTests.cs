@@ -28,7 +28,8 @@ namespace Tests
             Assert.Equal(new[] { @"c:\bin", @"c:\data", @"c:\data\", @"c:\dataa.txt", @"c:\datab.txt" }, db.FsInfos.Keys);
             Assert.Equal(EntryType.DIRECTORY, db.FsInfos[@"c:\data"].EntryType);
             Assert.Equal("a.txt", db.FsInfos[@"c:\dataa.txt"].Filename);
-            Assert.Equal(new long[] { 3, 5 }, totals.Where(t => t >= 3));
+            Assert.Contains(3L, totals); // after the queue batch; a random earlier report may come too
+            Assert.Equal(5L, totals.Last());
         }
 
         [Fact]
