@@ -39,6 +39,32 @@ namespace Tests
         }
 
         [Fact]
+        public void CreateIndex_UnreadableSubfolder_IsReportedAndItsSiblingsStillIndexed()
+        {
+            using (var tree = new TempFolder())
+            {
+                var names = new[] { "a", "b", "c", "d" };
+                foreach (var name in names)
+                    tree.File(name + "/f.txt");
+                // Under MONO_IOMAP, "loop\a" is read as "loop/a", and the link "loop" points to itself,
+                // so these folders' attributes can't be read. With four of them, a good folder is
+                // listed after one in nearly any order.
+                Process.Start("ln", $"-s loop {tree.Path}/loop").WaitForExit();
+                Process.Start("mkdir", string.Join(" ", names.Select(n => $"{tree.Path}/loop\\\\{n}"))).WaitForExit();
+                var statuses = new List<Status>();
+                var db = new RamDb();
+                var abort = false;
+
+                new DriveIndexer().CreateIndex(tree.Path, ref abort, (s, m) => statuses.Add(s), db, 1000);
+                Process.Start("sh", $"-c \"rm -rf {tree.Path}/loop*\"").WaitForExit();
+
+                Assert.Equal(names.ToList(),
+                    db.FsInfos.Values.Where(i => i.Filename == "f.txt").Select(i => System.IO.Path.GetFileName(i.Path)).OrderBy(n => n).ToList());
+                Assert.Contains(Status.DRIVESCAN_ERROR, statuses);
+            }
+        }
+
+        [Fact]
         public void CreateIndex_Abort_StopsBeforeSubfoldersAndKeepsWhatWasCollected()
         {
             using (var tree = new TempFolder())

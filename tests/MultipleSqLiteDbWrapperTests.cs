@@ -41,6 +41,7 @@ namespace Tests
 
                 Assert.Equal(new[] { "a.txt", "b.txt" }, db.getInfoList(Files, @"c:\data\x").Select(i => i.Filename));
                 Assert.Equal(@"c:\data\x", db.getInfoList(Files, @"c:\data")[0].Path);
+                Assert.Equal(new[] { "a.txt", "b.txt" }, db.getInfoList(Files).Select(i => i.Filename));
                 Assert.Equal(3, db.getStringList("SELECT * FROM indextable", @"d:\").Count);
                 Assert.True(db.Exists(Files, @"c:\"));
                 Assert.Equal(new long[] { 2, 1, 3 }, new[] { db.countFiles(), db.countDirectories(), db.countAll() });

@@ -770,7 +770,7 @@ internal sealed class CompositeDatabase : IDatabase
     ///     Konvertiert selber in die Enumeration Ls.Info
     /// </summary>
     /// <param name="folderName"></param>
-    public List<Info> getInfoList(string folderName) => getInfoList(folderName, string.Empty);
+    public List<Info> getInfoList(string folderName) => _databasesByFile.Values.SelectMany(database => database.getInfoList(folderName)).ToList();
 
     public List<string> getStringList(string folderName) => throw new NotSupportedException();
 

@@ -450,8 +450,7 @@ namespace SyviZa.DB
 
         public List<Info> getInfoList(string sqlCommand)
         {
-            // An empty path makes GeneratePostfixFromPath throw an ArgumentException.
-            return getInfoList(sqlCommand, "");
+            return _databasePathToDbFileMapping.Values.SelectMany(db => db.getInfoList(sqlCommand)).ToList();
         }
 
         public List<string> getStringList(string sqlCommand)

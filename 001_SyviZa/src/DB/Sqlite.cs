@@ -61,10 +61,11 @@ namespace SyviZa.DB
 
 		public void DiscardResults()
 		{
-			// An in-memory database exists only while its connection lives, so dropping the
-			// reference discards the data.
+			// An in-memory database exists only while its connection lives, so closing it
+			// discards the data.
 			if (_useMemDb)
 			{
+				_connection?.Close();
 				_connection = null;
 				return;
 			}
@@ -202,18 +203,16 @@ namespace SyviZa.DB
 				throw info;
 			}
 
+			var connectionString = @"Data Source=" + (_useMemDb ? MemDbString : _dbFile);
 			try
 			{
-				var connectionString = @"Data Source=" + (_useMemDb ? MemDbString : _dbFile);
 				_connection = new SQLiteConnection(connectionString) {DefaultTimeout = ConnectionDefaultTimeout};
 				_connection.Open();
 			}
 			catch (Exception e)
 			{
 				_logger.LogException(e);
-				// If the SQLiteConnection constructor itself failed, _connection may still be null
-				// or the previous one here.
-				throw new SQLiteException("Error initialing Database '" + _connection.ConnectionString + "': ", e);
+				throw new SQLiteException("Error initialing Database '" + connectionString + "': ", e);
 			}
 		}
 
@@ -332,10 +331,10 @@ namespace SyviZa.DB
 			var max = 3;
 			while (loop <= max)
 			{
+				SQLiteConnection conn = null;
 				try
 				{
 					var list = new List<Info>();
-					SQLiteConnection conn;
 					// A file database gets a fresh connection per query and closes it afterwards;
 					// the in-memory one must reuse the shared connection to see its data.
 					if (_useMemDb)
@@ -376,6 +375,8 @@ namespace SyviZa.DB
 				}
 				catch (Exception e)
 				{
+					if (!_useMemDb)
+						conn?.Close();
 					// Up to three attempts with 50 ms pauses; only the last error is logged and
 					// rethrown, wrapped with the command text.
 					if (loop < max)
@@ -414,10 +415,10 @@ namespace SyviZa.DB
 			const int max = 3;
 			for (var loop = 1; loop <= max; loop++)
 			{
+				SQLiteConnection conn = null;
 				try
 				{
 					var list = new List<string>();
-					SQLiteConnection conn;
 
 					if (_useMemDb)
 					{
@@ -463,6 +464,8 @@ namespace SyviZa.DB
 				}
 				catch (Exception e)
 				{
+					if (!_useMemDb)
+						conn?.Close();
 					if (loop < max)
 					{
 						Wait();
@@ -503,7 +506,7 @@ namespace SyviZa.DB
 		{
 			try
 			{
-				SQLiteCommand cmd = _connection.CreateCommand();
+				using SQLiteCommand cmd = _connection.CreateCommand();
 				cmd.CommandType = CommandType.Text;
 
 				cmd.CommandText = command;
@@ -714,7 +717,7 @@ namespace SyviZa.DB
 					// In LIKE, "_" matches exactly one character, so only single-character paths
 					// are returned as drives.
 					cmd.CommandText = "SELECT path FROM indextable where path like '_'";
-					SQLiteDataReader reader = cmd.ExecuteReader();
+					using SQLiteDataReader reader = cmd.ExecuteReader();
 					var list = new List<string>();
 					while (reader.Read())
 					{
@@ -751,8 +754,8 @@ namespace SyviZa.DB
 					{
 						foreach (var me in entries)
 						{
-							var cmd = GetInsertCommand(me);
-							cmd.ExecuteScalar();
+							using (var cmd = GetInsertCommand(me))
+								cmd.ExecuteScalar();
 
 							path = me.Path;
 						}

@@ -121,7 +121,14 @@ namespace SyviZa.Indexer
                             if (abort)
                                 return;
 
-                            GetIndex(dRi.FullName, ref abort, getStatus);
+                            try
+                            {
+                                GetIndex(dRi.FullName, ref abort, getStatus);
+                            }
+                            catch (ApplicationException)
+                            {
+                                getStatus?.Invoke(Status.DRIVESCAN_ERROR, dRi.FullName);
+                            }
                         }
                     }
                     catch (Exception)
