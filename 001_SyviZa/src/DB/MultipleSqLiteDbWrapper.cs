@@ -31,11 +31,9 @@ namespace SyviZa.DB
         private const int MAX_PATH_LENGTH = 260;
 
         /// <summary>
-        /// Holds two kinds of keys: the lowercased postfix and the lowercased full db3 file path.
-        /// Both keys point to the same database object, so iterating this map visits each database
-        /// more than once.
+        /// Maps the lowercased full db3 file path to its database, so each database appears once here.
         /// </summary>
-        private readonly IDictionary<string, IDatabase> _databasePathToDbFileMapping = new Dictionary<string, IDatabase>();
+        private readonly IDictionary<string, IDatabase> _dbFilePathToDbObjectMapping = new Dictionary<string, IDatabase>();
         /// <summary>
         /// Maps a lowercased postfix to its database, and each database appears only once here. Use
         /// this map when each database must be visited exactly once.
@@ -60,7 +58,7 @@ namespace SyviZa.DB
             foreach (var keyValuePair in _dbFileNamePostfixToDbObjectMapping)
                 keyValuePair.Value.DiscardResults();
 
-            _databasePathToDbFileMapping.Clear();
+            _dbFilePathToDbObjectMapping.Clear();
             _dbFileNamePostfixToDbObjectMapping.Clear();
             _filesScannedCountMapping.Clear();
         }
@@ -74,8 +72,8 @@ namespace SyviZa.DB
 
         public void Open(string dbFile)
         {
-            if (_databasePathToDbFileMapping != null)
-                foreach (var keyValuePair in _databasePathToDbFileMapping)
+            if (_dbFilePathToDbObjectMapping != null)
+                foreach (var keyValuePair in _dbFilePathToDbObjectMapping)
                     keyValuePair.Value.Open(keyValuePair.Key);
         }
 
@@ -106,8 +104,8 @@ namespace SyviZa.DB
             foreach (var drive in drives)
             {
                 // A single letter such as "C" is turned into the root "C:\".
-                var dirf = drive.Length == 1 ? drive + ":\\" : drive;
-                foreach (var subDir in Directory.GetDirectories(dirf))
+                var root = drive.Length == 1 ? drive + ":\\" : drive;
+                foreach (var subDir in Directory.GetDirectories(root))
                 {
                     // i is never reset between drives, so the limit of 100 subfolders applies to
                     // all drives together. Later folders get no database of their own and their
@@ -123,11 +121,11 @@ namespace SyviZa.DB
                 }
                 // The drive root gets its own database as well, for entries that lie directly on
                 // the root.
-                var postFix2 = GetPostfix(dirf);
-                var dbFileName2 = GetDbFileName(baseDirPath, postFix2);
-                if (dbFileName2.Length < MAX_PATH_LENGTH)
+                var rootPostFix = GetPostfix(root);
+                var rootDbFileName = GetDbFileName(baseDirPath, rootPostFix);
+                if (rootDbFileName.Length < MAX_PATH_LENGTH)
                 {
-                    GetDatabaseObject(dbFileName2, postFix2).OpenOrCreate(dbFileName2);
+                    GetDatabaseObject(rootDbFileName, rootPostFix).OpenOrCreate(rootDbFileName);
                 }
             }
         }
@@ -170,8 +168,8 @@ namespace SyviZa.DB
         private string RemoveInvalidFileNameCharacters(string fileName)
         {
             fileName = fileName.Replace(" ", "_");
-            var regexSearch = new string(Path.GetInvalidFileNameChars());
-            foreach (var c in regexSearch)
+            var invalidCharacters = new string(Path.GetInvalidFileNameChars());
+            foreach (var c in invalidCharacters)
                 if (fileName.Contains(c))
                     fileName = fileName.Replace(c, '_');
             return fileName;
@@ -193,10 +191,10 @@ namespace SyviZa.DB
             // case.
             dbNamePostFix = dbNamePostFix.ToLowerInvariant(); //must be case-insensitive
 
-            // The lookup uses the path map with a postfix key. That works only because this map
-            // also stores postfix keys.
-            var db = _databasePathToDbFileMapping.ContainsKey(dbNamePostFix)
-                ? _databasePathToDbFileMapping[dbNamePostFix]
+            // The path map holds file paths, not postfixes, so this lookup finds nothing and every
+            // call creates a new database.
+            var db = _dbFilePathToDbObjectMapping.ContainsKey(dbNamePostFix)
+                ? _dbFilePathToDbObjectMapping[dbNamePostFix]
                 : CreateNewDatabase();
 
             string fileName;
@@ -213,8 +211,8 @@ namespace SyviZa.DB
             if (!_dbFileNamePostfixToDbObjectMapping.ContainsKey(dbNamePostFix))
                 _dbFileNamePostfixToDbObjectMapping.Add(dbNamePostFix, db);
 
-            if (!_databasePathToDbFileMapping.ContainsKey(fileName))
-                _databasePathToDbFileMapping.Add(fileName, db);
+            if (!_dbFilePathToDbObjectMapping.ContainsKey(fileName))
+                _dbFilePathToDbObjectMapping.Add(fileName, db);
 
             return db;
         }
@@ -226,8 +224,7 @@ namespace SyviZa.DB
             if (!_dbFileNamePostfixToDbObjectMapping.ContainsKey(postfix))
                 return _restDatabase;
 
-            IDatabase db = _dbFileNamePostfixToDbObjectMapping[postfix];
-            return db;
+            return _dbFileNamePostfixToDbObjectMapping[postfix];
         }
 
         private static string GeneratePostfixFromPath(string path)
@@ -256,7 +253,7 @@ namespace SyviZa.DB
 
         public void CreateTable()
         {
-            foreach (var keyValuePair in _databasePathToDbFileMapping) keyValuePair.Value.CreateTable();
+            foreach (var keyValuePair in _dbFilePathToDbObjectMapping) keyValuePair.Value.CreateTable();
         }
 
         public void addIndex(Dictionary<ulong, string> entries)
@@ -288,8 +285,7 @@ namespace SyviZa.DB
 
             foreach (var container in entries)
             {
-                var dirPath = container.Path;
-                var db = GetDatabaseForDirectoryPath(dirPath);
+                var db = GetDatabaseForDirectoryPath(container.Path);
 
 
                 if (!virtualIndexDatabases.ContainsKey(db))
@@ -298,16 +294,12 @@ namespace SyviZa.DB
             }
 
             foreach (var keyValuePair in virtualIndexDatabases)
-            {
-                var db = keyValuePair.Key;
-                var myContainers = keyValuePair.Value;
-                db.addIndex(myContainers);
-            }
+                keyValuePair.Key.addIndex(keyValuePair.Value);
         }
 
         public void Close()
         {
-            foreach (var pair in _databasePathToDbFileMapping)
+            foreach (var pair in _dbFilePathToDbObjectMapping)
                 pair.Value.Close();
         }
 
@@ -318,8 +310,7 @@ namespace SyviZa.DB
 
         /// <summary>
         /// A path whose top-level folder has its own database is queried only there. Otherwise
-        /// every database is queried. Because the path map is used for that, each database appears
-        /// about twice, so results can be duplicated.
+        /// every database is queried.
         /// </summary>
         private IEnumerable<IDatabase> GetDatabasesFromPathName(string queryDirectoryFullPath)
         {
@@ -330,7 +321,7 @@ namespace SyviZa.DB
             if (_dbFileNamePostfixToDbObjectMapping.ContainsKey(postfix))
                 return new List<IDatabase> { _dbFileNamePostfixToDbObjectMapping[postfix] };
 
-            return _databasePathToDbFileMapping.Values;
+            return _dbFilePathToDbObjectMapping.Values;
         }
 
         private static string ReplacePathCharacters(string str)
@@ -371,19 +362,17 @@ namespace SyviZa.DB
 
         public long countFiles()
         {
-            // The sums run over the path map, in which each database appears under two keys, so
-            // each database contributes more than once.
-            return _databasePathToDbFileMapping.Sum(keyValuePair => keyValuePair.Value.countFiles());
+            return _dbFilePathToDbObjectMapping.Sum(keyValuePair => keyValuePair.Value.countFiles());
         }
 
         public long countDirectories()
         {
-            return _databasePathToDbFileMapping.Sum(keyValuePair => keyValuePair.Value.countDirectories());
+            return _dbFilePathToDbObjectMapping.Sum(keyValuePair => keyValuePair.Value.countDirectories());
         }
 
         public long countAll()
         {
-            return _databasePathToDbFileMapping.Sum(keyValuePair => keyValuePair.Value.countAll());
+            return _dbFilePathToDbObjectMapping.Sum(keyValuePair => keyValuePair.Value.countAll());
         }
 
         public List<string> getDrives()
@@ -405,9 +394,9 @@ namespace SyviZa.DB
 
         public void Clear()
         {
-            foreach (var idatabase in _dbFileNamePostfixToDbObjectMapping)
+            foreach (var keyValuePair in _dbFileNamePostfixToDbObjectMapping)
             {
-                idatabase.Value.Clear();
+                keyValuePair.Value.Clear();
             }
         }
 
@@ -450,7 +439,7 @@ namespace SyviZa.DB
 
         public List<Info> getInfoList(string sqlCommand)
         {
-            return _databasePathToDbFileMapping.Values.SelectMany(db => db.getInfoList(sqlCommand)).ToList();
+            return _dbFilePathToDbObjectMapping.Values.SelectMany(db => db.getInfoList(sqlCommand)).ToList();
         }
 
         public List<string> getStringList(string sqlCommand)

@@ -16,12 +16,11 @@ namespace SyviZa.DB
 
 		public void InvokeNumberOfFilesScannedChanged(CreatingDatabaseEventArgs e)
 		{
-			var handler = NumberOfFilesScannedChanged;
-			handler?.Invoke(e);
+			NumberOfFilesScannedChanged?.Invoke(e);
 		}
 
 		private int _fileEntriesCount;
-		private readonly Random r = new Random(DateTime.Now.Millisecond);
+		private readonly Random _random = new Random(DateTime.Now.Millisecond);
 		private const int INITIAL_CAPACITY = 500000;
 		private readonly object _synclock = new object();
 
@@ -168,11 +167,11 @@ namespace SyviZa.DB
 			// 4999; the check is modulo the count, e.g. with 2000 the report fires at counts 2000,
 			// 4000 and so on until the interval changes.
 			if (_nextValue <= 0)
-				_nextValue = r.Next(1, 1500);
+				_nextValue = _random.Next(1, 1500);
 			if (_fsInfos.Count % _nextValue == 0)
 			{
 				PublishInfoNumberCount(_fsInfos.Count, path);
-				_nextValue = r.Next(1500, 5000);
+				_nextValue = _random.Next(1500, 5000);
 			}
 		}
 

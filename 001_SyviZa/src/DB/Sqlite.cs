@@ -27,13 +27,12 @@ namespace SyviZa.DB
 		private int _fileEntriesCount;
 		private readonly bool _doNotSaveDirectories;
 		public event Action<CreatingDatabaseEventArgs> NumberOfFilesScannedChanged;
-		private readonly Random r = new Random(DateTime.Now.Millisecond);
+		private readonly Random _random = new Random(DateTime.Now.Millisecond);
 		private readonly object _synclock = new object();
 
 		public void InvokeNumberOfFilesScannedChanged(CreatingDatabaseEventArgs e)
 		{
-			var handler = NumberOfFilesScannedChanged;
-			handler?.Invoke(e);
+			NumberOfFilesScannedChanged?.Invoke(e);
 		}
 
 		private void PublishInfoNumberCount(int count, string path)
@@ -238,8 +237,8 @@ namespace SyviZa.DB
 					cmd.ExecuteScalar();
 				}
 
-				var commandText = "" + $"PRAGMA case_sensitive_like = OFF;" +
-				                  $"CREATE TABLE IF NOT EXISTS ";
+				var commandText = "PRAGMA case_sensitive_like = OFF;" +
+				                  "CREATE TABLE IF NOT EXISTS ";
 
 				var sb = new StringBuilder(commandText);
 
@@ -355,9 +354,9 @@ namespace SyviZa.DB
 							while (reader.Read())
 							{
 								var info = new Info();
-								var s = (string) reader["filetype"];
+								var fileType = (string) reader["filetype"];
 								// Any filetype other than "d", including "u", is read as a file.
-								info.EntryType = s == "d" ? EntryType.DIRECTORY : EntryType.FILE;
+								info.EntryType = fileType == "d" ? EntryType.DIRECTORY : EntryType.FILE;
 								info.Path = (string) reader["path"];
 								if (info.EntryType == EntryType.FILE)
 									info.Filename = (string) reader["fileName"];
@@ -438,17 +437,16 @@ namespace SyviZa.DB
 						{
 							while (reader.Read())
 							{
-								var s = (string) reader["filetype"];
+								var fileType = (string) reader["filetype"];
 								var path = (string) reader["path"];
 								// Directory rows return the path alone; file rows combine path and
 								// file name.
-								if (s == "d")
+								if (fileType == "d")
 									list.Add(path);
 								else
 								{
 									var fileName = (string) reader["fileName"];
-									var ret = ZlpPathHelper.Combine(path, fileName);
-									list.Add(ret);
+									list.Add(ZlpPathHelper.Combine(path, fileName));
 								}
 							}
 						}
@@ -573,7 +571,7 @@ namespace SyviZa.DB
 					{
 						// The first progress report is at i = 0, then whenever i is a multiple of
 						// a new random interval of 1500 to 4999.
-						int rndValue = r.Next(1, 1500);
+						int rndValue = _random.Next(1, 1500);
 						for (int i = 0; i < number; i++)
 						{
 							string p = pathes.Dequeue();
@@ -586,7 +584,7 @@ namespace SyviZa.DB
 								if (i % rndValue == 0)
 								{
 									PublishInfoNumberCount(_fileEntriesCount + i, path);
-									rndValue = r.Next(1500, 5000);
+									rndValue = _random.Next(1500, 5000);
 								}
 							}
 						}
@@ -658,8 +656,7 @@ namespace SyviZa.DB
 				{
 					cmd.CommandType = CommandType.Text;
 					cmd.CommandText = "SELECT count(*) from indextable";
-					var cnt = (long) cmd.ExecuteScalar();
-					return cnt;
+					return (long) cmd.ExecuteScalar();
 				}
 			}
 			catch (Exception e)
@@ -677,8 +674,7 @@ namespace SyviZa.DB
 				{
 					cmd.CommandType = CommandType.Text;
 					cmd.CommandText = "SELECT count(*) from indextable where filetype like 'f'";
-					var cnt = (long) cmd.ExecuteScalar();
-					return cnt;
+					return (long) cmd.ExecuteScalar();
 				}
 			}
 			catch (Exception e)
@@ -696,8 +692,7 @@ namespace SyviZa.DB
 				{
 					cmd.CommandType = CommandType.Text;
 					cmd.CommandText = "SELECT count(*) from indextable where filetype like 'd'";
-					var cnt = (long) cmd.ExecuteScalar();
-					return cnt;
+					return (long) cmd.ExecuteScalar();
 				}
 			}
 			catch (Exception e)
@@ -752,12 +747,12 @@ namespace SyviZa.DB
 				{
 					using (SQLiteTransaction trans = _connection.BeginTransaction())
 					{
-						foreach (var me in entries)
+						foreach (var entry in entries)
 						{
-							using (var cmd = GetInsertCommand(me))
+							using (var cmd = GetInsertCommand(entry))
 								cmd.ExecuteScalar();
 
-							path = me.Path;
+							path = entry.Path;
 						}
 
 						trans.Commit();
@@ -785,28 +780,28 @@ namespace SyviZa.DB
 			}
 		}
 
-		private SQLiteCommand GetInsertCommand(MyContainer fe)
+		private SQLiteCommand GetInsertCommand(MyContainer entry)
 		{
-			char ft;
-			switch (fe.EntryType)
+			char fileType;
+			switch (entry.EntryType)
 			{
 				case EntryType.FILE:
-					ft = 'f';
+					fileType = 'f';
 					break;
 				case EntryType.DIRECTORY:
-					ft = 'd';
+					fileType = 'd';
 					break;
 				default:
-					ft = 'u';
+					fileType = 'u';
 					break;
 			}
 
 			var cmd = _connection.CreateCommand();
 			cmd.CommandType = CommandType.Text;
 			cmd.CommandText = _insertCommand;
-			cmd.Parameters.Add(new SQLiteParameter("@path", fe.Path));
-			cmd.Parameters.Add(new SQLiteParameter("@fileName", fe.FileName));
-			cmd.Parameters.Add(new SQLiteParameter("@handleTypeChar", ft.ToString()));
+			cmd.Parameters.Add(new SQLiteParameter("@path", entry.Path));
+			cmd.Parameters.Add(new SQLiteParameter("@fileName", entry.FileName));
+			cmd.Parameters.Add(new SQLiteParameter("@handleTypeChar", fileType.ToString()));
 
 			return cmd;
 		}

@@ -10,7 +10,7 @@ namespace SyviZa.Indexer
     {
         private DateTime _time;
 
-        private List<MyContainer> _myContainer;
+        private List<MyContainer> _containers;
         private int _filesCacheSize = 50000;
         private IDatabase _database;
 
@@ -30,7 +30,7 @@ namespace SyviZa.Indexer
             _database = db;
             _filesCacheSize = cacheSize;
 
-            _myContainer = new List<MyContainer>();
+            _containers = new List<MyContainer>();
 
             try
             {
@@ -38,10 +38,10 @@ namespace SyviZa.Indexer
 
                 // Writes the last partial batch. Without this, up to cacheSize-1 trailing entries
                 // would never reach the database.
-                if (_myContainer.Count > 0)
+                if (_containers.Count > 0)
                 {
-                    _database.addIndex(_myContainer);
-                    _myContainer.Clear();
+                    _database.addIndex(_containers);
+                    _containers.Clear();
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
                 }
@@ -60,15 +60,15 @@ namespace SyviZa.Indexer
         /// </summary>
         private void GetIndex(string path, ref bool abort, GetIndexingStatus getStatus)
         {
-            if (_myContainer == null)
-                _myContainer = new List<MyContainer>();
+            if (_containers == null)
+                _containers = new List<MyContainer>();
 
             // The flush is checked only on entering a directory, so a single folder with many
             // files can push the batch well past _filesCacheSize before it is written.
-            if (_myContainer.Count >= _filesCacheSize)
+            if (_containers.Count >= _filesCacheSize)
             {
-                _database.addIndex(_myContainer);
-                _myContainer.Clear();
+                _database.addIndex(_containers);
+                _containers.Clear();
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
             }
@@ -100,14 +100,14 @@ namespace SyviZa.Indexer
                 // tree twice or looping forever.
                 if ((di.Attributes & FileAttributes.ReparsePoint) != FileAttributes.ReparsePoint)
                 {
-                    _myContainer.Add(new MyContainer(di.FullName, EntryType.DIRECTORY));
+                    _containers.Add(new MyContainer(di.FullName, EntryType.DIRECTORY));
 
                     // Failures while listing files or subfolders are reported and skipped, so one
                     // unreadable folder does not end the whole scan.
                     try
                     {
                         foreach (var fi in di.GetFiles())
-                            _myContainer.Add(new MyContainer(fi, EntryType.FILE));
+                            _containers.Add(new MyContainer(fi, EntryType.FILE));
                     }
                     catch (Exception)
                     {
@@ -116,18 +116,18 @@ namespace SyviZa.Indexer
 
                     try
                     {
-                        foreach (var dRi in di.GetDirectories())
+                        foreach (var subDirectory in di.GetDirectories())
                         {
                             if (abort)
                                 return;
 
                             try
                             {
-                                GetIndex(dRi.FullName, ref abort, getStatus);
+                                GetIndex(subDirectory.FullName, ref abort, getStatus);
                             }
                             catch (ApplicationException)
                             {
-                                getStatus?.Invoke(Status.DRIVESCAN_ERROR, dRi.FullName);
+                                getStatus?.Invoke(Status.DRIVESCAN_ERROR, subDirectory.FullName);
                             }
                         }
                     }
