@@ -27,7 +27,7 @@ namespace OutlookCleaner
 
         public int GetEmailsCount(OutlookPostBoxType postBox) => Messages(postBox).Length;
 
-        public double GetEmailsStorageSize(OutlookPostBoxType postBox) => Messages(postBox).Sum(m => (double)m.Length);
+        public double GetEmailsStorageSize(OutlookPostBoxType postBox) => Messages(postBox).Sum(m => m.Length);
 
         public void CleanOutlookPostBox(OutlookPostBoxType postBox)
         {

@@ -74,8 +74,8 @@ namespace EmailCleaner
         /// <summary>
         /// Starting in the past makes any pending close check see the client as idle.
         /// </summary>
-        private DateTime _lastOutlookClenerCall = new DateTime(1971, 1, 1);
-        private DateTime _lastWinmailClenerCall = new DateTime(1971, 1, 1);
+        private DateTime _lastOutlookCleanerCall = new DateTime(1971, 1, 1);
+        private DateTime _lastWinmailCleanerCall = new DateTime(1971, 1, 1);
         private EmailCleanerWrapper()
         {
         }
@@ -95,7 +95,7 @@ namespace EmailCleaner
                     // is written under it too.
                     lock (this)
                     {
-                        _lastOutlookClenerCall = DateTime.Now;
+                        _lastOutlookCleanerCall = DateTime.Now;
                         _outlookScannedOrCleaned = true;
                     }
                     ScheduleCloseOutlook();
@@ -104,7 +104,7 @@ namespace EmailCleaner
                 {
                     lock (this)
                     {
-                        _lastWinmailClenerCall = DateTime.Now;
+                        _lastWinmailCleanerCall = DateTime.Now;
                     }
                     // Each call queues another delayed close; only the last one sees 10 idle
                     // seconds and closes the client.
@@ -146,7 +146,7 @@ namespace EmailCleaner
             {
                 lock (this)
                 {
-                    _lastOutlookClenerCall = DateTime.Now;
+                    _lastOutlookCleanerCall = DateTime.Now;
                     _outlookScannedOrCleaned = true;
                 }
                 ScheduleCloseOutlook();
@@ -155,7 +155,7 @@ namespace EmailCleaner
             {
                 lock (this)
                 {
-                    _lastWinmailClenerCall = DateTime.Now;
+                    _lastWinmailCleanerCall = DateTime.Now;
                 }
                 ScheduleCloseWinmail();
             }
@@ -200,7 +200,7 @@ namespace EmailCleaner
                                                  {
                                                      // Holding the lock while closing makes cleaner calls
                                                      // wait until the close attempt ends.
-                                                     if ((DateTime.Now - _lastOutlookClenerCall).TotalSeconds > 9)
+                                                     if ((DateTime.Now - _lastOutlookCleanerCall).TotalSeconds > 9)
                                                          TryCloseOutlook();
                                                  }
                                              }
@@ -219,7 +219,7 @@ namespace EmailCleaner
                     Thread.Sleep(10000);
                     lock (this)
                     {
-                        if ((DateTime.Now - _lastWinmailClenerCall).TotalSeconds > 9)
+                        if ((DateTime.Now - _lastWinmailCleanerCall).TotalSeconds > 9)
                             TryCloseWinmail();
                     }
                 }
@@ -264,14 +264,14 @@ namespace EmailCleaner
                     case EmailClients.OUTLOOK:
                         lock (this)
                         {
-                            _lastOutlookClenerCall = DateTime.Now;
+                            _lastOutlookCleanerCall = DateTime.Now;
                             _outlookScannedOrCleaned = true;
                         }
                         break;
                     case EmailClients.OUTLOOK_EXPRESS:
                         lock (this)
                         {
-                            _lastWinmailClenerCall = DateTime.Now;
+                            _lastWinmailCleanerCall = DateTime.Now;
                         }
                         break;
                 }
@@ -321,7 +321,7 @@ namespace EmailCleaner
                         {
                             // Refreshed after cleaning so the idle period counts from the end of a
                             // long clean, not its start.
-                            _lastOutlookClenerCall = DateTime.Now;
+                            _lastOutlookCleanerCall = DateTime.Now;
                         }
                         ScheduleCloseOutlook();
                         break;
@@ -329,7 +329,7 @@ namespace EmailCleaner
                     case EmailClients.OUTLOOK_EXPRESS:
                         lock (this)
                         {
-                            _lastWinmailClenerCall = DateTime.Now;
+                            _lastWinmailCleanerCall = DateTime.Now;
                         }
                         ScheduleCloseWinmail();
                         break;
@@ -406,7 +406,7 @@ namespace EmailCleaner
         static private bool IsEmailClientInstalled(EmailClients emailClient, ErrorHandler logger)
         {
             if (logger != null) logger.LogInfo("Checking for Email Client installation : " + emailClient);
-            string appFoldePath = Environment.GetFolderPath(
+            string appFolderPath = Environment.GetFolderPath(
                                             Environment.SpecialFolder.ApplicationData);
             switch (emailClient)
             {
@@ -427,7 +427,7 @@ namespace EmailCleaner
                 case EmailClients.THUNDERBIRD:
                     // Only the presence of Profiles.ini under the roaming AppData folder counts as
                     // a Thunderbird install.
-                    string profilePath = System.IO.Path.Combine(appFoldePath, @"Thunderbird\Profiles.ini");
+                    string profilePath = System.IO.Path.Combine(appFolderPath, @"Thunderbird\Profiles.ini");
                     if (logger != null)
                         logger.LogInfo(emailClient + " installed : " + System.IO.File.Exists(profilePath));
                     return System.IO.File.Exists(profilePath);

@@ -56,9 +56,9 @@ namespace OutlookCleaner
 
         public void CleanMails(bool sent, bool trash, bool spam)
         {
-            if (sent) _service.CleanOutlookPostBox((OutlookPostBoxType)PostBoxTypes.SENT_BOX);
-            if (trash) _service.CleanOutlookPostBox((OutlookPostBoxType)PostBoxTypes.TRASH_BOX);
-            if (spam) _service.CleanOutlookPostBox((OutlookPostBoxType)PostBoxTypes.JUNK_BOX);
+            if (sent) _service.CleanOutlookPostBox(OutlookPostBoxType.SENT_BOX);
+            if (trash) _service.CleanOutlookPostBox(OutlookPostBoxType.TRASH_BOX);
+            if (spam) _service.CleanOutlookPostBox(OutlookPostBoxType.JUNK_BOX);
         }
 
         public void Dispose() => _service.SetSilentMode(false);
